@@ -1,0 +1,241 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Imaging;
+using System.Windows.Media.Media3D;
+
+namespace HudViewer
+{
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        // Listener socket
+        private Socket listenerSocket = null;
+        // Client socket
+        private Socket workSocket = null;
+
+        // The local port number to listen on
+        private int localPort = 25000;
+
+        // Data buffer for incoming size prefix
+        private int sizeBufferPos = 0;
+        private byte[] sizeBuffer = new byte[10];
+
+        // Data buffer for incoming data image
+        private int dataBufferPos = 0;
+        private int dataSize = 0;
+        private byte[] dataBuffer = new byte[1048576];
+
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            StartSocketListener();
+        }
+
+        private void StartSocketListener()
+        {
+            try
+            {
+                // Create an IPEndPoint.
+                IPEndPoint ipEndPoint = new IPEndPoint(IPAddress.Any, localPort);
+
+                // Create a TCP/IP socket.
+                listenerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+
+                // Bind the socket to the local endpoint.
+                listenerSocket.Bind(ipEndPoint);
+
+                // Listen
+                listenerSocket.Listen(100);
+
+                // Wait for a connection
+                listenerSocket.BeginAccept(AcceptCallback, this);
+            }
+            catch (Exception e)
+            {
+                Dispatcher.Invoke(() => this.Title = "HudViewer (Error starting socket)");
+            }
+        }
+
+        private void Listen()
+        {
+            try
+            {
+                // Wait for a connection
+                listenerSocket.BeginAccept(AcceptCallback, this);
+            }
+            catch (Exception e)
+            {
+                Dispatcher.Invoke(() => this.Title = "HudViewer (Error starting socket)");
+            }
+        }
+
+        public static void AcceptCallback(IAsyncResult ar)
+        {
+            MainWindow mw = (MainWindow)ar.AsyncState;
+
+            mw.Dispatcher.Invoke(() => mw.Title = "HudViewer (Connected)");
+
+            Socket getSocket = mw.listenerSocket;
+
+            // End the accept
+            Socket handler = getSocket.EndAccept(ar);
+
+            // Start reading the size prefix
+            mw.sizeBufferPos = 0;
+            mw.workSocket = handler;
+            handler.BeginReceive(mw.sizeBuffer, 0, 10, SocketFlags.None, ReadSizeCallback, mw);
+        }
+
+        public static void ReadSizeCallback(IAsyncResult ar)
+        {
+            String content = String.Empty;
+
+            MainWindow mw = (MainWindow)ar.AsyncState;
+
+            Socket handler = mw.workSocket;
+
+            // Check if we have been disconnected
+            if (handler == null)
+            {
+                mw.Dispatcher.Invoke(() => mw.Title = "HudViewer (Disconnected)");
+
+                mw.Listen();
+            }
+            else
+            {
+                // Read data from the remote device.
+                int bytesRead = handler.EndReceive(ar);
+
+                if (bytesRead > 0)
+                {
+                    mw.sizeBufferPos += bytesRead;
+                    if (mw.sizeBufferPos == 10)
+                    {
+                        // String data size
+                        String dataSizeText = ByteAToString(mw.sizeBuffer, 10);
+
+                        // Get int data size
+                        int parsedSize;
+                        if (!int.TryParse(dataSizeText, out parsedSize) || parsedSize < 0 || parsedSize > mw.dataBuffer.Length)
+                        {
+                            mw.Dispatcher.Invoke(() => mw.Title = "HudViewer (Disconnected)");
+
+                            // The size prefix cannot be used, drop this connection
+                            mw.workSocket.Close();
+
+                            mw.Listen();
+                        }
+                        else
+                        {
+                            mw.dataSize = parsedSize;
+
+                            // Start reading data
+                            mw.dataBufferPos = 0;
+                            handler.BeginReceive(mw.dataBuffer, 0, mw.dataSize, SocketFlags.None, ReadDataCallback, mw);
+                        }
+                    }
+                    else
+                    {
+                        handler.BeginReceive(mw.sizeBuffer, mw.sizeBufferPos, 10 - mw.sizeBufferPos, SocketFlags.None, ReadSizeCallback, mw);
+                    }
+                }
+                else
+                {
+                    mw.Dispatcher.Invoke(() => mw.Title = "HudViewer (Disconnected)");
+
+                    // Receiving 0 bytes means the remote side closed the connection
+                    mw.workSocket.Close();
+
+                    mw.Listen();
+                }
+            }
+        }
+
+        // Converts each byte to a char and returns the resulting string
+        private static String ByteAToString(byte[] data, int dataLen)
+        {
+            if (data == null)
+                return "";
+
+            if (dataLen == 0)
+                return "";
+
+            String conv = "";
+            char[] reallyCompileHateThis = new char[dataLen];
+            for (int i = 0; i < dataLen; i++) reallyCompileHateThis[i] = (char)data[i];
+            conv = new String(reallyCompileHateThis);
+            return conv;
+        }
+
+        public static void ReadDataCallback(IAsyncResult ar)
+        {
+            String content = String.Empty;
+
+            MainWindow mw = (MainWindow)ar.AsyncState;
+
+            Socket handler = mw.workSocket;
+
+            // Check if we have been disconnected
+            if (handler == null)
+            {
+                mw.Dispatcher.Invoke(() => mw.Title = "HudViewer (Disconnected)");
+
+                mw.Listen();
+            }
+            else
+            {
+                // Read data from the remote device.
+                int bytesRead = handler.EndReceive(ar);
+
+                if (bytesRead > 0)
+                {
+                    mw.dataBufferPos += bytesRead;
+
+                    if (mw.dataBufferPos == mw.dataSize)
+                    {
+                        // Load into image
+                        using (MemoryStream memoryStream = new MemoryStream(mw.dataBuffer, 0, mw.dataSize))
+                        {
+                            BitmapImage bitmap = new BitmapImage();
+                            bitmap.BeginInit();
+                            bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                            bitmap.StreamSource = memoryStream;
+                            bitmap.EndInit();
+                            bitmap.Freeze();
+
+                            mw.Dispatcher.Invoke(() =>
+                            {
+                                mw.imgView.Source = bitmap;
+                            });
+                        }
+
+                        // The buffer has been read
+                        mw.sizeBufferPos = 0;
+                        handler.BeginReceive(mw.sizeBuffer, 0, 10, SocketFlags.None, ReadSizeCallback, mw);
+                    }
+                    else
+                    {
+                        // Did not read all image data, read more
+                        handler.BeginReceive(mw.dataBuffer, mw.dataBufferPos, mw.dataSize - mw.dataBufferPos, SocketFlags.None, ReadDataCallback, mw);
+                    }
+                }
+                else
+                {
+                    mw.Dispatcher.Invoke(() => mw.Title = "HudViewer (Disconnected)");
+
+                    mw.workSocket.Close();
+
+                    mw.Listen();
+                }
+            }
+        }
+    }
+}
