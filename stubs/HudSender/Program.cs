@@ -21,6 +21,7 @@ namespace HudSender
 
                 foreach (String path in args)
                 {
+                    // Read the image file
                     byte[] data = File.ReadAllBytes(path);
 
                     // Size prefix: 10 ASCII decimal characters, zero-padded
