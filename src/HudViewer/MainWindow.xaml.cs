@@ -77,6 +77,25 @@ namespace HudViewer
             }
         }
 
+        // Starts a receive on the client socket, dropping the client if it was reset
+        private void Receive(byte[] buffer, int offset, int size, AsyncCallback callback)
+        {
+            try
+            {
+                // Read from the client socket
+                workSocket.BeginReceive(buffer, offset, size, SocketFlags.None, callback, this);
+            }
+            catch (SocketException)
+            {
+                Dispatcher.Invoke(() => this.Title = "HudViewer (Disconnected)");
+
+                // The remote side reset the connection, drop it
+                workSocket.Close();
+
+                Listen();
+            }
+        }
+
         public static void AcceptCallback(IAsyncResult ar)
         {
             MainWindow mw = (MainWindow)ar.AsyncState;
@@ -91,7 +110,7 @@ namespace HudViewer
             // Start reading the size prefix
             mw.sizeBufferPos = 0;
             mw.workSocket = handler;
-            handler.BeginReceive(mw.sizeBuffer, 0, 10, SocketFlags.None, ReadSizeCallback, mw);
+            mw.Receive(mw.sizeBuffer, 0, 10, ReadSizeCallback);
         }
 
         public static void ReadSizeCallback(IAsyncResult ar)
@@ -112,7 +131,7 @@ namespace HudViewer
             else
             {
                 // Read data from the remote device.
-                int bytesRead = handler.EndReceive(ar);
+                int bytesRead = handler.EndReceive(ar, out _);
 
                 if (bytesRead > 0)
                 {
@@ -139,19 +158,19 @@ namespace HudViewer
 
                             // Start reading data
                             mw.dataBufferPos = 0;
-                            handler.BeginReceive(mw.dataBuffer, 0, mw.dataSize, SocketFlags.None, ReadDataCallback, mw);
+                            mw.Receive(mw.dataBuffer, 0, mw.dataSize, ReadDataCallback);
                         }
                     }
                     else
                     {
-                        handler.BeginReceive(mw.sizeBuffer, mw.sizeBufferPos, 10 - mw.sizeBufferPos, SocketFlags.None, ReadSizeCallback, mw);
+                        mw.Receive(mw.sizeBuffer, mw.sizeBufferPos, 10 - mw.sizeBufferPos, ReadSizeCallback);
                     }
                 }
                 else
                 {
                     mw.Dispatcher.Invoke(() => mw.Title = "HudViewer (Disconnected)");
 
-                    // Receiving 0 bytes means the remote side closed the connection
+                    // Receiving 0 bytes means the remote side closed or reset the connection
                     mw.workSocket.Close();
 
                     mw.Listen();
@@ -193,7 +212,7 @@ namespace HudViewer
             else
             {
                 // Read data from the remote device.
-                int bytesRead = handler.EndReceive(ar);
+                int bytesRead = handler.EndReceive(ar, out _);
 
                 if (bytesRead > 0)
                 {
@@ -219,12 +238,12 @@ namespace HudViewer
 
                         // The buffer has been read
                         mw.sizeBufferPos = 0;
-                        handler.BeginReceive(mw.sizeBuffer, 0, 10, SocketFlags.None, ReadSizeCallback, mw);
+                        mw.Receive(mw.sizeBuffer, 0, 10, ReadSizeCallback);
                     }
                     else
                     {
                         // Did not read all image data, read more
-                        handler.BeginReceive(mw.dataBuffer, mw.dataBufferPos, mw.dataSize - mw.dataBufferPos, SocketFlags.None, ReadDataCallback, mw);
+                        mw.Receive(mw.dataBuffer, mw.dataBufferPos, mw.dataSize - mw.dataBufferPos, ReadDataCallback);
                     }
                 }
                 else
