@@ -187,11 +187,9 @@ namespace HudViewer
             if (dataLen == 0)
                 return "";
 
-            String conv = "";
-            char[] reallyCompileHateThis = new char[dataLen];
-            for (int i = 0; i < dataLen; i++) reallyCompileHateThis[i] = (char)data[i];
-            conv = new String(reallyCompileHateThis);
-            return conv;
+            char[] chars = new char[dataLen];
+            for (int i = 0; i < dataLen; i++) chars[i] = (char)data[i];
+            return new String(chars);
         }
 
         public static void ReadDataCallback(IAsyncResult ar)
