@@ -102,10 +102,8 @@ namespace HudViewer
 
             mw.Dispatcher.Invoke(() => mw.Title = "HudViewer (Connected)");
 
-            Socket getSocket = mw.listenerSocket;
-
             // End the accept
-            Socket handler = getSocket.EndAccept(ar);
+            Socket handler = mw.listenerSocket.EndAccept(ar);
 
             // Start reading the size prefix
             mw.sizeBufferPos = 0;
@@ -115,8 +113,6 @@ namespace HudViewer
 
         public static void ReadSizeCallback(IAsyncResult ar)
         {
-            String content = String.Empty;
-
             MainWindow mw = (MainWindow)ar.AsyncState;
 
             Socket handler = mw.workSocket;
@@ -194,8 +190,6 @@ namespace HudViewer
 
         public static void ReadDataCallback(IAsyncResult ar)
         {
-            String content = String.Empty;
-
             MainWindow mw = (MainWindow)ar.AsyncState;
 
             Socket handler = mw.workSocket;
