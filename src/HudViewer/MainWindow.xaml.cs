@@ -108,7 +108,7 @@ namespace HudViewer
             // Start reading the size prefix
             mw.sizeBufferPos = 0;
             mw.workSocket = handler;
-            mw.Receive(mw.sizeBuffer, 0, 10, ReadSizeCallback);
+            mw.Receive(mw.sizeBuffer, 0, mw.sizeBuffer.Length, ReadSizeCallback);
         }
 
         public static void ReadSizeCallback(IAsyncResult ar)
@@ -132,10 +132,10 @@ namespace HudViewer
                 if (bytesRead > 0)
                 {
                     mw.sizeBufferPos += bytesRead;
-                    if (mw.sizeBufferPos == 10)
+                    if (mw.sizeBufferPos == mw.sizeBuffer.Length)
                     {
                         // String data size
-                        String dataSizeText = ByteAToString(mw.sizeBuffer, 10);
+                        String dataSizeText = ByteAToString(mw.sizeBuffer, mw.sizeBuffer.Length);
 
                         // Get int data size
                         int parsedSize;
@@ -159,7 +159,7 @@ namespace HudViewer
                     }
                     else
                     {
-                        mw.Receive(mw.sizeBuffer, mw.sizeBufferPos, 10 - mw.sizeBufferPos, ReadSizeCallback);
+                        mw.Receive(mw.sizeBuffer, mw.sizeBufferPos, mw.sizeBuffer.Length - mw.sizeBufferPos, ReadSizeCallback);
                     }
                 }
                 else
@@ -230,7 +230,7 @@ namespace HudViewer
 
                         // The buffer has been read
                         mw.sizeBufferPos = 0;
-                        mw.Receive(mw.sizeBuffer, 0, 10, ReadSizeCallback);
+                        mw.Receive(mw.sizeBuffer, 0, mw.sizeBuffer.Length, ReadSizeCallback);
                     }
                     else
                     {
